@@ -197,7 +197,7 @@ public sealed class DownloadedFileIndex : IDownloadedFileIndex
         f.NameKey.Contains(seriesKey) ||
         (f.SeriesKey.Length > 0 && (f.SeriesKey.Contains(seriesKey) || seriesKey.Contains(f.SeriesKey)));
 
-    public IReadOnlyList<LocalFile> Unmatched(string seriesTitle, ISet<string> matchedPaths)
+    public IReadOnlyList<LocalFile> Unmatched(string? seriesTitle, ISet<string> matchedPaths)
     {
         // A blank series returns an empty list without scanning.
         if (string.IsNullOrWhiteSpace(seriesTitle)) return Array.Empty<LocalFile>();

@@ -6,22 +6,6 @@ using TverDownloader.Models;
 namespace TverDownloader.Services;
 
 /// <summary>
-/// 다운로드 기록을 보관한다.
-/// </summary>
-public interface IHistoryService
-{
-    IReadOnlyList<DownloadHistoryEntry> Entries { get; }
-
-    /// <summary>같은 URL로 마지막에 완료된 다운로드의 파일. 없으면 null.</summary>
-    string? FindCompletedFile(string url)
-        => Entries.LastOrDefault(e => e.Url == url && e.FinalStatus == DownloadStatus.Completed && e.FilePath != null)?.FilePath;
-
-    void Add(DownloadHistoryEntry entry);
-    void Clear();
-    event EventHandler Changed;
-}
-
-/// <summary>
 /// 다운로드 기록을 JSON 배열로 저장한다. 변경할 때마다 전체 목록을 원자적으로 다시 쓴다.
 /// </summary>
 public sealed class HistoryService : IHistoryService

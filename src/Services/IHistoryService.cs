@@ -12,6 +12,9 @@ public interface IHistoryService
     /// </summary>
     IReadOnlyList<DownloadHistoryEntry> Entries { get; }
 
+    /// <summary>같은 URL로 마지막에 완료된 다운로드의 파일. 없으면 null.</summary>
+    string? FindCompletedFile(string url);
+
     void Add(DownloadHistoryEntry entry);
 
     void Clear();

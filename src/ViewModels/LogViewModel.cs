@@ -99,6 +99,7 @@ public partial class LogViewModel : ViewModelBase
         // The increment happens on the calling thread before any await, so the newest call always
         // holds the highest generation.
         var gen = ++_refreshGeneration;
+        IsBusy = true;
         // The name is "app-" plus the local date as yyyy-MM-dd, so the file followed switches at
         // midnight.
         var file = Path.Combine(_log.LogFolder, $"app-{DateTime.Now:yyyy-MM-dd}.log");
@@ -136,6 +137,13 @@ public partial class LogViewModel : ViewModelBase
 
             LogText = "";
             StatusText = Strings.F("로그를 읽지 못했습니다: {0}", e.Message);
+        }
+        finally
+        {
+            if (gen == _refreshGeneration)
+            {
+                IsBusy = false;
+            }
         }
     }
 

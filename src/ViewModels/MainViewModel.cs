@@ -168,14 +168,14 @@ public partial class MainViewModel : ViewModelBase, IRecipient<NavigateMessage>
 
     private void ApplyDownloadsBadge(IDownloadService downloads)
     {
-        // Example: two InProgress, one Waiting and one Failed task give BadgeText "3" and
+        // Example: two Downloading, one Queued and one Failed task give BadgeText "3" and
         // FailedBadgeText "1". A count of zero gives empty text.
         var downloadsNav = NavItems.FirstOrDefault(n => n.Key == "Downloads");
         if (downloadsNav is null)
         {
             return;
         }
-        var active = downloads.Tasks.Count(t => t.Status is DownloadStatus.InProgress or DownloadStatus.Waiting);
+        var active = downloads.Tasks.Count(t => t.Status is DownloadStatus.Queued or DownloadStatus.FetchingInfo or DownloadStatus.Downloading or DownloadStatus.Merging);
         var failed = downloads.Tasks.Count(t => t.Status is DownloadStatus.Failed);
         downloadsNav.BadgeText = active > 0 ? active.ToString() : "";
         downloadsNav.FailedBadgeText = failed > 0 ? failed.ToString() : "";
