@@ -177,6 +177,13 @@ public partial class App : Application
         PrewarmViews(navItems);
     }
 
+    /// <summary>창 크기·마지막 메뉴·업데이트 확인 시각처럼 실행 중에 바뀐 설정을 종료 때 기록한다.</summary>
+    protected override void OnExit(ExitEventArgs e)
+    {
+        Settings?.Save();
+        base.OnExit(e);
+    }
+
     /// <summary>
     /// 앱이 켜져 있는 동안 목록을 30분마다 새로 받아온다.
     /// TVer 편성은 자주 바뀌지 않으므로 여유 있는 주기로 충분하다.

@@ -94,7 +94,7 @@ public partial class AppSettings : ObservableObject
     /// </summary>
     [ObservableProperty] private string? _brokenCookieSource;
 
-    // 요일별 스케줄 URL (월요일=0 ... 일요일=6)
+    // 요일별 스케줄 URL (일요일=0 ... 토요일=6, DayNames와 같은 순서)
     [ObservableProperty]
     private ObservableCollection<string> _weekdayUrls = new(Enumerable.Repeat("https://tver.jp/", 7));
 

@@ -48,7 +48,7 @@ public sealed class FFmpegService : IFFmpegService
         var result = await ProcessRunner.RunAsync(
             exe, new[] { "-version" },
             timeout: TimeSpan.FromSeconds(20),
-            hideWindow: true, cancellationToken: ct).ConfigureAwait(false);
+            hideWindow: true, ct: ct).ConfigureAwait(false);
         if (result.ExitCode != 0) return null;
         var first = result.Stdout.Split('\n').FirstOrDefault()?.Trim() ?? string.Empty;
         var words = first.Split(' ');

@@ -16,7 +16,7 @@ public interface IDownloadService
     /// <summary>
     /// Optional metadata lets the caller prefill the task before yt-dlp reports its own.
     /// </summary>
-    Task<DownloadTask> EnqueueAsync(
+    Task<DownloadTask?> EnqueueAsync(
         string url,
         string? thumbnailUrl = null,
         string? title = null,

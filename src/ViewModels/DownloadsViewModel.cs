@@ -130,7 +130,7 @@ public partial class DownloadsViewModel : ViewModelBase
     private void UpdateShutdownSchedule()
     {
         bool pending = _service.Tasks.Any(t => t.Status is DownloadStatus.Queued or DownloadStatus.Downloading
-                                                or DownloadStatus.ApiFailed or DownloadStatus.Retrying);
+                                                or DownloadStatus.FetchingInfo or DownloadStatus.Merging);
         // Only a task seen pending while the option is on arms the shutdown, so switching it on
         // with an empty queue never shuts down at once.
         if (pending) _sawPendingSinceArm = ShutdownWhenDone;
@@ -155,7 +155,7 @@ public partial class DownloadsViewModel : ViewModelBase
 
     public int ActiveCount => _service.Tasks.Count(t => t.Status is DownloadStatus.Queued
                                                                   or DownloadStatus.Downloading
-                                                                  or DownloadStatus.ApiFailed);
+                                                                  or DownloadStatus.FetchingInfo or DownloadStatus.Merging);
 
     partial void OnShutdownWhenDoneChanged(bool value)
     {

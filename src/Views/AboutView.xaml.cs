@@ -1,0 +1,11 @@
+using System.Windows.Controls;
+
+namespace TverDownloader.Views;
+
+public partial class AboutView : UserControl
+{
+    public AboutView()
+    {
+        InitializeComponent();
+    }
+}
