@@ -14,7 +14,7 @@ public static class EpisodeListParser
         if (root.TryGetProperty("entries", out var entries) && entries.ValueKind == JsonValueKind.Array)
         {
             foreach (var e in entries.EnumerateArray())
-                if (ToItem(e) is { } item) items.Add(item);
+                if (ToItem(e, entry: true) is { } item) items.Add(item);
         }
         else if (ToItem(root) is { } single)
         {
@@ -23,10 +23,12 @@ public static class EpisodeListParser
         return items;
     }
 
-    private static EpisodeItem? ToItem(JsonElement e)
+    /// <summary>A flat entry's own address is its "url" (its "webpage_url" can be the list page); a
+    /// single video's is its "webpage_url".</summary>
+    private static EpisodeItem? ToItem(JsonElement e, bool entry = false)
     {
         var id = Str(e, "id");
-        var url = Str(e, "webpage_url") ?? Str(e, "url");
+        var url = entry ? Str(e, "url") ?? Str(e, "webpage_url") : Str(e, "webpage_url") ?? Str(e, "url");
         if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(url)) return null;
         var thumb = Str(e, "thumbnail");
         if (thumb == null && e.TryGetProperty("thumbnails", out var ts) && ts.ValueKind == JsonValueKind.Array

@@ -1,0 +1,74 @@
+using System.Net;
+using TverDownloader.Helpers;
+using TverDownloader.Services;
+
+namespace TverDownloader.Tests;
+
+/// <summary>A temp folder with the app's own log and settings services over it.</summary>
+public sealed class TempDir : IDisposable
+{
+    public string Path { get; } = Directory.CreateTempSubdirectory("tverdl-").FullName;
+    public LogService Log { get; }
+    public SettingsService Settings { get; }
+
+    public TempDir()
+    {
+        Log = new LogService(Sub("logs"));
+        Settings = new SettingsService(File("settings.json"), Log);
+    }
+
+    public string File(string name) => System.IO.Path.Combine(Path, name);
+    public string Sub(string name) => Directory.CreateDirectory(File(name)).FullName;
+    public void Dispose() { try { Directory.Delete(Path, true); } catch { } }
+}
+
+/// <summary>Serves fixed pages from 127.0.0.1 on a free port; other paths answer with their status.</summary>
+public sealed class LocalServer : IDisposable
+{
+    private readonly HttpListener _listener = new();
+    private readonly Dictionary<string, (string Type, byte[] Body)> _pages;
+    public string BaseUrl { get; }
+
+    public LocalServer(Dictionary<string, (string Type, byte[] Body)> pages)
+    {
+        _pages = pages;
+        var port = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+        port.Start();
+        BaseUrl = $"http://127.0.0.1:{((IPEndPoint)port.LocalEndpoint).Port}/";
+        port.Stop();
+        _listener.Prefixes.Add(BaseUrl);
+        _listener.Start();
+        _ = Task.Run(Serve);
+    }
+
+    private async Task Serve()
+    {
+        while (_listener.IsListening)
+        {
+            HttpListenerContext ctx;
+            try { ctx = await _listener.GetContextAsync(); } catch { return; }
+            var path = ctx.Request.Url!.AbsolutePath.TrimStart('/');
+            if (_pages.TryGetValue(path, out var page))
+            {
+                ctx.Response.ContentType = page.Type;
+                ctx.Response.ContentLength64 = page.Body.Length;
+                try { await ctx.Response.OutputStream.WriteAsync(page.Body); } catch { }
+            }
+            else ctx.Response.StatusCode = int.TryParse(path, out var code) ? code : 404;
+            ctx.Response.Close();
+        }
+    }
+
+    public void Dispose() => _listener.Close();
+
+    /// <summary>A two-second clip made by ffmpeg, the same tool the app merges with.</summary>
+    public static async Task<byte[]> MakeClipAsync(TempDir dir, ILogService log)
+    {
+        var ffmpeg = new FFmpegService(dir.Settings, log).ResolveExecutablePath()!;
+        var file = dir.File("clip.mp4");
+        var r = await ProcessRunner.RunAsync(ffmpeg, new[] { "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=duration=2:size=160x120:rate=10",
+            "-f", "lavfi", "-i", "sine=duration=2", "-c:v", "libx264", "-c:a", "aac", "-shortest", file });
+        Assert.Equal(0, r.ExitCode);
+        return System.IO.File.ReadAllBytes(file);
+    }
+}
