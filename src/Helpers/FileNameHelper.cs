@@ -96,11 +96,14 @@ public static partial class FileNameHelper
             .ToList();
     }
 
+    /// <summary>이 OS에서 못 쓰는 문자와 Windows에서 못 쓰는 문자.</summary>
+    private static readonly HashSet<char> InvalidChars = [.. Path.GetInvalidFileNameChars(), .. "\\/:*?\"<>|"];
+
     private static string Sanitize(string name)
     {
         var sb = new StringBuilder(name.Length);
         foreach (var c in name)
-            sb.Append(Path.GetInvalidFileNameChars().Contains(c) || "\\/:*?\"<>|".Contains(c) ? '_' : c);
+            sb.Append(InvalidChars.Contains(c) ? '_' : c);
         return sb.ToString();
     }
 }

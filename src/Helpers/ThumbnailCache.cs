@@ -19,7 +19,7 @@ public static class ThumbnailCache
 
     /// <summary>받아 둔 파일 경로, 없으면 URL 그대로.</summary>
     public static string? Resolve(string? url) =>
-        url != null && File.Exists(PathFor(url)) ? PathFor(url) : url;
+        url != null && PathFor(url) is var path && File.Exists(path) ? path : url;
 
     public static async Task PrefetchAsync(string? url)
     {
