@@ -657,6 +657,9 @@ public sealed class DownloadService : IDownloadService
 
     private void ApplyProgress(DownloadTask task, YtDlpProgress p)
     {
+        // A flush that lands after the run has ended or been paused leaves the task as it stands.
+        if (task.Status is DownloadStatus.Completed or DownloadStatus.Failed or DownloadStatus.Cancelled
+            or DownloadStatus.Paused) return;
         if (p.Title is { Length: > 0 }) task.Title = p.Title!;
         if (p.ThumbnailUrl is { Length: > 0 } && string.IsNullOrEmpty(task.ThumbnailUrl))
             task.ThumbnailUrl = p.ThumbnailUrl;

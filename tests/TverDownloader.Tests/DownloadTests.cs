@@ -7,33 +7,52 @@ namespace TverDownloader.Tests;
 public class DownloadTests
 {
     [Fact]
-    public async Task Download_runs_yt_dlp_parses_progress_and_is_recorded_in_history()
+    public async Task Queued_download_ends_completed_under_its_renamed_file_and_a_late_report_keeps_it_so()
     {
         using var dir = new TempDir();
-        using var server = new LocalServer(new() { ["clip.mp4"] = ("video/mp4", await LocalServer.MakeClipAsync(dir, dir.Log)) });
-        var s = dir.Settings.Settings;
-        s.DownloadFolder = dir.Sub("downloads");
-        var ytDlp = new YtDlpService(dir.Settings, dir.Log);
-        var ffmpeg = new FFmpegService(dir.Settings, dir.Log).ResolveExecutablePath();
-        var task = new DownloadTask { Url = server.BaseUrl + "clip.mp4" };
-        var seen = new List<YtDlpProgress>();
-
-        var result = await ytDlp.RunDownloadAsync(task, s.DownloadFolder, s.FileNameTemplate, s.PreferredQuality,
-            s.PreferredContainer, ffmpeg, null, s.SaveThumbnail, s.SaveSubtitles, seen.Add);
-
-        Assert.Equal(0, result.ExitCode);
-        Assert.Equal(FailureReason.None, YtDlpErrorClassifier.Classify(result.Stderr, result.ExitCode));
-        Assert.Equal("clip", seen.Single(p => p.Title != null).Title);
-        Assert.Contains(seen, p => p.Percent == 100 && p.TotalBytes > 0);
-        var moved = seen.Last(p => p.DestinationPath != null).DestinationPath!;
-        Assert.StartsWith(s.DownloadFolder, moved);
-        Assert.True(File.Exists(moved));
-
+        using var server = new LocalServer(new() { ["c.mp4"] = ("video/mp4", await LocalServer.MakeClipAsync(dir, dir.Log)) });
+        var folder = dir.Settings.Settings.DownloadFolder = dir.Sub("downloads");
+        var ytDlp = new KeptProgress(new YtDlpService(dir.Settings, dir.Log));
         var history = new HistoryService(dir.File("history.json"), dir.Log);
-        history.Add(new DownloadHistoryEntry { Url = task.Url, FilePath = moved, FinalStatus = DownloadStatus.Completed, StartedAt = DateTime.Now });
-        var reloaded = new HistoryService(dir.File("history.json"), dir.Log);
-        Assert.Equal(moved, reloaded.FindCompletedFile(task.Url));
-        Assert.Equal(moved, new DownloadedFileIndex(dir.Settings, reloaded, dir.Log).Find(task.Url));
+        var service = new DownloadService(ytDlp, new FFmpegService(dir.Settings, dir.Log), dir.Settings, history, dir.Log, dir.File("queue.json"));
+
+        // As an episode card sends it: title and series known before yt-dlp reports its own.
+        var task = (await service.EnqueueAsync(server.BaseUrl + "c.mp4", null, "Episode Three", null, "My Show"))!;
+        for (var i = 0; i < 600 && (task.IsActive || task.Status < DownloadStatus.Paused); i++) await Task.Delay(100);
+        await Task.Delay(400);
+
+        var file = Assert.Single(Directory.GetFiles(folder));
+        Assert.StartsWith("My Show - ", Path.GetFileName(file));
+        Assert.Equal(DownloadStatus.Completed, task.Status);
+        Assert.Equal(file, task.FilePath);
+        Assert.Equal(file, new HistoryService(dir.File("history.json"), dir.Log).FindCompletedFile(task.Url));
+
+        // A post-processing report that is applied only after the run has ended changes nothing.
+        var late = ytDlp.Seen.Last(p => p.IsPostProcessing && p.DestinationPath != null);
+        Assert.NotEqual(file, late.DestinationPath);
+        ytDlp.Progress!(late);
+        Assert.Equal(DownloadStatus.Completed, task.Status);
+        Assert.Equal(file, task.FilePath);
+    }
+
+    /// <summary>The app's yt-dlp service, keeping the progress callback and the reports it was given.</summary>
+    private sealed class KeptProgress(IYtDlpService inner) : IYtDlpService
+    {
+        public Action<YtDlpProgress>? Progress;
+        public readonly List<YtDlpProgress> Seen = new();
+        public string? ResolveExecutablePath() => inner.ResolveExecutablePath();
+        public Task<string?> GetVersionAsync(string? exePath = null, CancellationToken ct = default) => inner.GetVersionAsync(exePath, ct);
+        public Task<VideoInfo?> GetVideoInfoAsync(string url, string? cookieArg, CancellationToken ct = default) => inner.GetVideoInfoAsync(url, cookieArg, ct);
+        public Task<EpisodeListResult> FetchEpisodeListAsync(string url, CancellationToken ct = default) => inner.FetchEpisodeListAsync(url, ct);
+
+        public Task<ProcessResult> RunDownloadAsync(DownloadTask task, string outputFolder, string fileNameTemplate, string quality,
+            string container, string? ffmpegPath, string? cookieArg, bool saveThumbnail, bool saveSubtitles,
+            Action<YtDlpProgress> onProgress, CancellationToken ct = default)
+        {
+            Progress = onProgress;
+            return inner.RunDownloadAsync(task, outputFolder, fileNameTemplate, quality, container, ffmpegPath, cookieArg,
+                saveThumbnail, saveSubtitles, p => { Seen.Add(p); onProgress(p); }, ct);
+        }
     }
 
     [Fact]
