@@ -25,6 +25,9 @@ public class DownloadTests
         Assert.StartsWith("My Show - ", Path.GetFileName(file));
         Assert.Equal(DownloadStatus.Completed, task.Status);
         Assert.Equal(file, task.FilePath);
+        // yt-dlp's own output was parsed: its title reached the task, and the size came with 100%.
+        Assert.Equal("c", task.Title);
+        Assert.Contains(ytDlp.Seen, p => p.Percent == 100 && p.TotalBytes > 0);
         Assert.Equal(file, new HistoryService(dir.File("history.json"), dir.Log).FindCompletedFile(task.Url));
 
         // A post-processing report that is applied only after the run has ended changes nothing.
