@@ -92,7 +92,7 @@ public static partial class YtDlpOutputParser
     [GeneratedRegex(@"^\[Merger\]\s+Merging formats into\s+""?(?<path>.+?)""?\s*$")]
     private static partial Regex MergerRegex();
 
-    [GeneratedRegex(@"^\[(?<pp>ExtractAudio|VideoConvertor|VideoRemuxer|Fixup\w+|EmbedSubtitle|Metadata|ThumbnailsConvertor|SponsorBlock|MoveFiles)\]")]
+    [GeneratedRegex(@"^\[(?<pp>ExtractAudio|VideoConvertor|VideoRemuxer|Fixup\w+|EmbedSubtitle|Metadata|SponsorBlock|MoveFiles)\]")]
     private static partial Regex PostProcessorRegex();
 
     /// <summary>

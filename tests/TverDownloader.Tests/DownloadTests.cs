@@ -28,6 +28,8 @@ public class DownloadTests
         // yt-dlp's own output was parsed: its title reached the task, and the size came with 100%.
         Assert.Equal("c", task.Title);
         Assert.Contains(ytDlp.Seen, p => p.Percent == 100 && p.TotalBytes > 0);
+        // Thumbnail conversion runs before the transfer and is not taken for post-processing.
+        Assert.DoesNotContain(ytDlp.Seen.TakeWhile(p => p.Percent != 100), p => p.IsPostProcessing || p.IsMerging);
         Assert.Equal(file, new HistoryService(dir.File("history.json"), dir.Log).FindCompletedFile(task.Url));
 
         // A post-processing report that is applied only after the run has ended changes nothing.
