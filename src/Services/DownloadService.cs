@@ -737,9 +737,12 @@ public sealed class DownloadService : IDownloadService
     public void Pause(DownloadTask task)
     {
         if (!task.CanPause) return;
-        _pauseRequested.Add(task.Id);
         if (_active.TryGetValue(task.Id, out var cts))
+        {
+            // Only a running task is marked, so a pause made in the queue leaves no mark for a later cancel.
+            _pauseRequested.Add(task.Id);
             cts.Cancel();
+        }
         else
             // 아직 실행되지 않은 큐에서 일시 정지한 항목도 재개할 수 있게 한다(§14.7 실행 전 일시정지)
             OnUi(() =>

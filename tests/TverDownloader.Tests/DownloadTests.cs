@@ -40,6 +40,35 @@ public class DownloadTests
         Assert.Equal(file, task.FilePath);
     }
 
+    [Fact]
+    public async Task Cancel_of_a_download_once_paused_in_the_queue_ends_cancelled_in_history()
+    {
+        using var dir = new TempDir();
+        var clip = await LocalServer.MakeClipAsync(dir, dir.Log);
+        using var server = new LocalServer(new() { ["a.mp4"] = ("video/mp4", clip), ["b.mp4"] = ("video/mp4", clip) }) { Pace = TimeSpan.FromMilliseconds(300) };
+        dir.Settings.Settings.DownloadFolder = dir.Sub("downloads");
+        dir.Settings.Settings.MaxConcurrentDownloads = 1;
+        var history = new HistoryService(dir.File("history.json"), dir.Log);
+        var service = new DownloadService(new YtDlpService(dir.Settings, dir.Log), new FFmpegService(dir.Settings, dir.Log),
+            dir.Settings, history, dir.Log, dir.File("queue.json"));
+        async Task Until(Func<bool> done) { for (var i = 0; i < 300 && !done(); i++) await Task.Delay(50); }
+
+        var q1 = (await service.EnqueueAsync(server.BaseUrl + "a.mp4"))!;
+        var q2 = (await service.EnqueueAsync(server.BaseUrl + "b.mp4"))!;
+        service.Pause(q2);
+        Assert.Equal(DownloadStatus.Paused, q2.Status);
+        service.Resume(q2);
+        service.Cancel(q1);
+        await Until(() => q2.Status == DownloadStatus.Downloading);
+        service.Cancel(q2);
+        await Until(() => !q2.IsActive);
+
+        Assert.Equal(DownloadStatus.Cancelled, q2.Status);
+        Assert.Equal(FailureReason.Cancelled, q2.FailureReason);
+        Assert.Contains(new HistoryService(dir.File("history.json"), dir.Log).Entries,
+            e => e.Url == q2.Url && e.FinalStatus == DownloadStatus.Cancelled);
+    }
+
     /// <summary>The app's yt-dlp service, keeping the progress callback and the reports it was given.</summary>
     private sealed class KeptProgress(IYtDlpService inner) : IYtDlpService
     {

@@ -47,16 +47,33 @@ public sealed class LocalServer : IDisposable
         {
             HttpListenerContext ctx;
             try { ctx = await _listener.GetContextAsync(); } catch { return; }
-            var path = ctx.Request.Url!.AbsolutePath.TrimStart('/');
-            if (_pages.TryGetValue(path, out var page))
-            {
-                ctx.Response.ContentType = page.Type;
-                ctx.Response.ContentLength64 = page.Body.Length;
-                try { await ctx.Response.OutputStream.WriteAsync(page.Body); } catch { }
-            }
-            else ctx.Response.StatusCode = int.TryParse(path, out var code) ? code : 404;
-            ctx.Response.Close();
+            _ = Task.Run(() => Answer(ctx));
         }
+    }
+
+    /// <summary>With a pace, a page comes in twenty pieces that far apart, so a download runs long enough to stop.</summary>
+    public TimeSpan Pace { get; init; }
+
+    private async Task Answer(HttpListenerContext ctx)
+    {
+        var path = ctx.Request.Url!.AbsolutePath.TrimStart('/');
+        if (_pages.TryGetValue(path, out var page))
+        {
+            ctx.Response.ContentType = page.Type;
+            ctx.Response.ContentLength64 = page.Body.Length;
+            var step = Pace > TimeSpan.Zero ? Math.Max(1, page.Body.Length / 20) : page.Body.Length;
+            try
+            {
+                for (var i = 0; i < page.Body.Length; i += step)
+                {
+                    await ctx.Response.OutputStream.WriteAsync(page.Body.AsMemory(i, Math.Min(step, page.Body.Length - i)));
+                    await Task.Delay(Pace);
+                }
+            }
+            catch { }
+        }
+        else ctx.Response.StatusCode = int.TryParse(path, out var code) ? code : 404;
+        try { ctx.Response.Close(); } catch { }
     }
 
     public void Dispose() => _listener.Close();
