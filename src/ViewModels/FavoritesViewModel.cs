@@ -39,6 +39,7 @@ public partial class FavoritesViewModel : ViewModelBase
     {
         _favorites = favorites; _listService = listService; _downloaded = downloaded; _messenger = messenger;
         _favorites.Changed += (_, _) => Rebuild();
+        _downloaded.Changed += (_, _) => Rebuild();
         Rebuild();
     }
 

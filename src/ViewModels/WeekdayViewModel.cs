@@ -75,6 +75,10 @@ public partial class WeekdayViewModel : ViewModelBase
         _messenger = messenger;
         // DayTitle is re-read through Strings whenever the language changes.
         Strings.Instance.LanguageChanged += (_, _) => OnPropertyChanged(nameof(DayTitle));
+        // The index raises Changed on a pool thread: a loaded page is rebuilt from the list cache
+        // on the UI thread, so download marks follow finished downloads.
+        var ui = SynchronizationContext.Current ?? new SynchronizationContext();
+        _downloaded.Changed += (_, _) => ui.Post(_ => { if (_loaded) _ = LoadAsync(_drilledUrl); }, null);
     }
 
     partial void OnIsLoadingChanged(bool value) => IsBusy = value;

@@ -63,6 +63,29 @@ public class ListTests
     }
 
     [Fact]
+    public async Task Weekday_cards_follow_a_finished_download_from_the_cache()
+    {
+        using var dir = new TempDir();
+        var folder = dir.Settings.Settings.DownloadFolder = dir.Sub("downloads");
+        File.WriteAllText(Path.Combine(folder, "Show - Beta.mp4"), "");
+        var inner = new TableList(_ => TableList.Of(TableList.Ep("e1", "Alpha"), TableList.Ep("e2", "Beta")));
+        var history = new HistoryService(dir.File("history.json"), dir.Log);
+        var vm = new WeekdayViewModel(1, "월요일", dir.Settings, new CachedEpisodeListService(inner, dir.Sub("cache"), dir.Log),
+            new FavoritesService(dir.File("favorites.json"), dir.Log), new DownloadedFileIndex(dir.Settings, history, dir.Log), new WeakReferenceMessenger());
+        await vm.RefreshCommand.ExecuteAsync(null);
+        Assert.Equal(new[] { false, true }, vm.Episodes.Select(e => e.IsDownloaded));
+
+        // e1 finishes: its file is saved and its history entry written, as a download ends.
+        var file = Path.Combine(folder, "Show - 1.mp4");
+        File.WriteAllText(file, "");
+        history.Add(new DownloadHistoryEntry { Url = vm.Episodes[0].Url, FilePath = file, FinalStatus = DownloadStatus.Completed });
+        for (var i = 0; i < 60 && !vm.Episodes[0].IsDownloaded; i++) await Task.Delay(50);
+
+        Assert.True(vm.Episodes[0].IsDownloaded);
+        Assert.Equal(1, inner.Calls);
+    }
+
+    [Fact]
     public async Task Cache_serves_fresh_copies_refetches_on_force_or_expiry_and_keeps_no_errors()
     {
         using var dir = new TempDir();
