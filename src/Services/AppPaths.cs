@@ -29,7 +29,7 @@ public static class AppPaths
 
     public static void EnsureDirectories()
     {
-        foreach (var dir in new[] { DataDir, LogsDir, CacheDir })
+        foreach (var dir in new[] { DataDir, LogsDir, CacheDir, TempDir })
             Directory.CreateDirectory(dir);
     }
 

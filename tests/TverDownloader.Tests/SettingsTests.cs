@@ -121,4 +121,31 @@ public class SettingsTests
         Assert.Matches(@"^\d{4}\.\d{2}\.\d{2}", await new YtDlpService(dir.Settings, dir.Log).GetVersionAsync());
         Assert.Matches(@"^\d+\.\d+", await new FFmpegService(dir.Settings, dir.Log).GetVersionAsync());
     }
+
+    [Fact]
+    public async Task FFmpeg_installs_from_its_zip_on_a_fresh_install()
+    {
+        using var dir = new TempDir();
+        var build = dir.Sub("build/bin");
+        File.Copy(YtDlpService.FindOnPath("ffmpeg")!, Path.Combine(build, "ffmpeg.exe"));
+        System.IO.Compression.ZipFile.CreateFromDirectory(dir.File("build"), dir.File("ffmpeg.zip"));
+        using var server = new LocalServer(new() { ["ffmpeg.zip"] = ("application/zip", File.ReadAllBytes(dir.File("ffmpeg.zip"))) });
+        dir.Settings.Settings.FFmpegDownloadUrl = server.BaseUrl + "ffmpeg.zip";
+        if (Directory.Exists(AppPaths.TempDir)) Directory.Delete(AppPaths.TempDir, true);
+        // No ffmpeg on PATH, as on a fresh Windows install.
+        var path = Environment.GetEnvironmentVariable("PATH")!;
+        Environment.SetEnvironmentVariable("PATH", string.Join(Path.PathSeparator,
+            path.Split(Path.PathSeparator).Where(d => !File.Exists(Path.Combine(d, "ffmpeg")))));
+        try
+        {
+            AppPaths.EnsureDirectories();
+            Assert.True(await new FFmpegService(dir.Settings, dir.Log).EnsureInstalledAsync());
+            Assert.True(File.Exists(Path.Combine(AppPaths.DataDir, "ffmpeg", "ffmpeg.exe")));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+            Directory.Delete(AppPaths.FFmpegDir, true);
+        }
+    }
 }

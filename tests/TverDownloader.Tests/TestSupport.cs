@@ -2,7 +2,17 @@ using System.Net;
 using TverDownloader.Helpers;
 using TverDownloader.Services;
 
+// One test takes ffmpeg off PATH for a while, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TverDownloader.Tests;
+
+/// <summary>The app's data folder (LocalApplicationData on Linux) lies in a fresh temp folder for the whole run.</summary>
+internal static class TestRun
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("tverdl-data-").FullName);
+}
 
 /// <summary>A temp folder with the app's own log and settings services over it.</summary>
 public sealed class TempDir : IDisposable
