@@ -77,8 +77,12 @@ public partial class WeekdayViewModel : ViewModelBase
         Strings.Instance.LanguageChanged += (_, _) => OnPropertyChanged(nameof(DayTitle));
         // The index raises Changed on a pool thread: a loaded page is rebuilt from the list cache
         // on the UI thread, so download marks follow finished downloads.
-        var ui = SynchronizationContext.Current ?? new SynchronizationContext();
-        _downloaded.Changed += (_, _) => ui.Post(_ => { if (_loaded) _ = LoadAsync(_drilledUrl); }, null);
+        _downloaded.Changed += (_, _) =>
+        {
+            var reload = new Action(() => { if (_loaded) _ = LoadAsync(_drilledUrl); });
+            if (System.Windows.Application.Current?.Dispatcher is { } d) d.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, reload);
+            else reload();
+        };
     }
 
     partial void OnIsLoadingChanged(bool value) => IsBusy = value;

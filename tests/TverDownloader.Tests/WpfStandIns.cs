@@ -1,6 +1,6 @@
-// Test-only stand-ins for the few WPF types that DownloadService names, so that it compiles on
-// net10.0. No WPF Application runs in tests: Application.Current is null, so the service applies
-// its UI work inline.
+// Test-only stand-ins for the few WPF types that DownloadService and WeekdayViewModel name, so that
+// they compile on net10.0. No WPF Application runs in tests: Application.Current is null, so they
+// apply their UI work inline.
 namespace System.Windows
 {
     public class Application
