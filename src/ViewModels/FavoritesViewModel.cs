@@ -39,7 +39,8 @@ public partial class FavoritesViewModel : ViewModelBase
     {
         _favorites = favorites; _listService = listService; _downloaded = downloaded; _messenger = messenger;
         _favorites.Changed += (_, _) => Rebuild();
-        _downloaded.Changed += (_, _) => Rebuild();
+        // The index raises Changed on a pool thread, so the rebuild is started on the UI thread.
+        _downloaded.Changed += (_, _) => AppInvoke(Rebuild);
         Rebuild();
     }
 
