@@ -718,7 +718,9 @@ public sealed class DownloadService : IDownloadService
         long? size = null;
         // Size is recorded only when the file exists, and read errors leave it null.
         try { if (path != null && File.Exists(path)) size = new FileInfo(path).Length; } catch { }
-        _history.Add(new DownloadHistoryEntry
+        // Added on the UI thread after the state changes posted before it, so the entry holds the
+        // run's final status, reason and message.
+        OnUi(() => _history.Add(new DownloadHistoryEntry
         {
             Url = task.Url,
             Title = title ?? task.Title,
@@ -729,7 +731,7 @@ public sealed class DownloadService : IDownloadService
             FinalStatus = task.Status,
             FailureReason = task.FailureReason,
             ErrorMessage = task.ErrorMessage,
-        });
+        }));
     }
 
     // ---------- 操作 ----------

@@ -69,6 +69,25 @@ public class DownloadTests
             e => e.Url == q2.Url && e.FinalStatus == DownloadStatus.Cancelled);
     }
 
+    [Fact]
+    public async Task History_keeps_the_final_state_of_runs_whose_changes_wait_for_the_UI_thread()
+    {
+        using var dir = new TempDir();
+        using var server = new LocalServer(new() { ["c.mp4"] = ("video/mp4", await LocalServer.MakeClipAsync(dir, dir.Log)) });
+        dir.Settings.Settings.DownloadFolder = dir.Sub("downloads");
+        var history = new HistoryService(dir.File("history.json"), dir.Log);
+        var ui = new HeldUi();
+        var service = ui.Build(() => new DownloadService(new YtDlpService(dir.Settings, dir.Log), new FFmpegService(dir.Settings, dir.Log),
+            dir.Settings, history, dir.Log, dir.File("queue.json")));
+
+        await service.EnqueueAsync(server.BaseUrl + "c.mp4");
+        await service.EnqueueAsync(server.BaseUrl + "404");
+        for (var i = 0; i < 600 && history.Entries.Count < 2; i++) { ui.Pump(); await Task.Delay(100); }
+
+        Assert.Equal(new[] { (DownloadStatus.Completed, FailureReason.None), (DownloadStatus.Failed, FailureReason.NotFound) },
+            history.Entries.OrderBy(e => e.Url.EndsWith("404")).Select(e => (e.FinalStatus, e.FailureReason)));
+    }
+
     /// <summary>The app's yt-dlp service, keeping the progress callback and the reports it was given.</summary>
     private sealed class KeptProgress(IYtDlpService inner) : IYtDlpService
     {

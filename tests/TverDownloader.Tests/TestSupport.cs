@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Net;
 using TverDownloader.Helpers;
 using TverDownloader.Services;
@@ -97,5 +98,22 @@ public sealed class LocalServer : IDisposable
             "-f", "lavfi", "-i", "sine=duration=2", "-c:v", "libx264", "-c:a", "aac", "-shortest", file });
         Assert.Equal(0, r.ExitCode);
         return System.IO.File.ReadAllBytes(file);
+    }
+}
+
+/// <summary>A UI thread that is busy: work posted to it waits until the test runs it with Pump.</summary>
+public sealed class HeldUi : SynchronizationContext
+{
+    private readonly ConcurrentQueue<(SendOrPostCallback Work, object? State)> _posted = new();
+    public override void Post(SendOrPostCallback d, object? state) => _posted.Enqueue((d, state));
+    public void Pump() { while (_posted.TryDequeue(out var p)) p.Work(p.State); }
+
+    /// <summary>Builds a service on this thread, as the app builds its services on its UI thread.</summary>
+    public T Build<T>(Func<T> make)
+    {
+        var outer = Current;
+        SetSynchronizationContext(this);
+        try { return make(); }
+        finally { SetSynchronizationContext(outer); }
     }
 }
