@@ -110,13 +110,14 @@ public sealed class CachedEpisodeListService : IEpisodeListService
 
         // 同じ URL の同時取得を 1 本にまとめる。
         var task = _inFlight.GetOrAdd(url, u => new Lazy<Task<EpisodeListResult>>(
-            () => _inner.FetchAsync(u, forceRefresh: true, ct)));
+            () => _inner.FetchAsync(u, forceRefresh: true, CancellationToken.None)));
         // Lazy makes sure only one factory call starts the inner fetch even if GetOrAdd races, and
-        // every concurrent caller awaits that same task.
+        // every concurrent caller awaits that same task. The shared fetch takes no caller's token:
+        // a caller that cancels stops only its own wait.
         EpisodeListResult result;
         try
         {
-            result = await task.Value;
+            result = await task.Value.WaitAsync(ct);
         }
         finally
         {
