@@ -120,10 +120,11 @@ public partial class WeekdayViewModel : ViewModelBase
             return Task.CompletedTask;
 
         IsDrama = drama;
-        // Switching category discards any drill-down and returns to the weekday grid.
+        // Switching category discards any drill-down and returns to the weekday grid. A load still
+        // running is retired by a forced one, so the new category's page is shown.
         _drilledUrl = null;
         CanGoBack = false;
-        return LoadAsync();
+        return LoadAsync(forceRefresh: IsLoading);
     }
 
     [RelayCommand]

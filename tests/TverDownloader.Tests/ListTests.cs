@@ -6,14 +6,16 @@ using TverDownloader.ViewModels;
 
 namespace TverDownloader.Tests;
 
-/// <summary>An episode source answering from a table by URL, counting its calls.</summary>
+/// <summary>An episode source answering from a table by URL, counting its calls; it answers once Hold ends.</summary>
 public sealed class TableList(Func<string, EpisodeListResult> answer) : IEpisodeListService
 {
     public int Calls;
-    public Task<EpisodeListResult> FetchAsync(string url, bool forceRefresh = false, CancellationToken ct = default)
+    public Task Hold = Task.CompletedTask;
+    public async Task<EpisodeListResult> FetchAsync(string url, bool forceRefresh = false, CancellationToken ct = default)
     {
         Calls++;
-        return Task.FromResult(answer(url));
+        await Hold.WaitAsync(ct);
+        return answer(url);
     }
 
     public static EpisodeListResult Of(params EpisodeItem[] items) => new() { Items = items.ToList() };
@@ -34,8 +36,9 @@ public class ListTests
         File.WriteAllText(Path.Combine(s.DownloadFolder, "Show - 1月1日 - Alpha.mp4"), "");
         File.WriteAllText(Path.Combine(s.DownloadFolder, "Show - 12月1日 - Old one.mp4"), "");
         s.WeekdayUrls[1] = "https://tver.jp/monday";
-        var inner = new TableList(url => url == Series.Url
-            ? TableList.Of(TableList.Ep("e2", "Beta"))
+        s.WeekdayDramaUrls[1] = "https://tver.jp/monday-drama";
+        var inner = new TableList(url => url == Series.Url ? TableList.Of(TableList.Ep("e2", "Beta"))
+            : url == s.WeekdayDramaUrls[1] ? TableList.Of(TableList.Ep("d1", "Drama"))
             : TableList.Of(Series, TableList.Ep("e1", "Alpha"), TableList.Ep("e2", "Beta")));
         var messenger = new WeakReferenceMessenger();
         var sent = new List<object>();
@@ -60,6 +63,15 @@ public class ListTests
 
         vm.OpenSourceInBrowserCommand.Execute(null);
         Assert.Equal("https://tver.jp/monday", Assert.IsType<BrowserNavigateMessage>(sent[^1]).Url);
+
+        // Switching to drama while the grid is still loading shows the drama page.
+        var hold = new TaskCompletionSource();
+        inner.Hold = hold.Task;
+        var refresh = vm.RefreshCommand.ExecuteAsync(null);
+        var drama = vm.ShowDramaCommand.ExecuteAsync(null);
+        hold.SetResult();
+        await Task.WhenAll(refresh, drama);
+        Assert.Equal(new[] { "Drama" }, vm.Episodes.Select(e => e.Title));
     }
 
     [Fact]
@@ -114,6 +126,18 @@ public class ListTests
         try { await cache.FetchAsync(url); }
         finally { CachedEpisodeListService.MaxAge = TimeSpan.FromHours(6); }
         Assert.Equal(6, inner.Calls);
+
+        // Two callers share one fetch: the one that gives up leaves the other its list.
+        var hold = new TaskCompletionSource();
+        inner.Hold = hold.Task;
+        using var quit = new CancellationTokenSource();
+        var first = cache.FetchAsync("https://tver.jp/series/s2", ct: quit.Token);
+        var second = cache.FetchAsync("https://tver.jp/series/s2");
+        quit.Cancel();
+        hold.SetResult();
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        Assert.True((await second).Success);
+        Assert.Equal(7, inner.Calls);
     }
 
     [Fact]
