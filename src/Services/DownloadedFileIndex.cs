@@ -249,13 +249,14 @@ public sealed class DownloadedFileIndex : IDownloadedFileIndex
         var result = new List<FileEntry>();
         try
         {
-            // A missing folder gives an empty index, and any exception below is logged and keeps
-            // the entries gathered before it.
+            // A missing folder gives an empty index, and unreadable subfolders are skipped. Any
+            // other exception below is logged and keeps the entries gathered before it.
             if (!Directory.Exists(dir)) return result;
 
             var videos = new List<string>();
             var thumbs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var file in Directory.EnumerateFiles(dir, "*", SearchOption.AllDirectories))
+            foreach (var file in Directory.EnumerateFiles(dir, "*",
+                new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0 }))
             {
                 var ext = Path.GetExtension(file);
                 if (VideoExts.Contains(ext, StringComparer.OrdinalIgnoreCase)) videos.Add(file);
