@@ -151,9 +151,12 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
                 _log.Error($"해시 불일치: 기대={expectedHash} 실제={actualHash}");
                 return checkResult;
             }
-            if (expectedHash == null) // 해시를 못 받으면 실행 검증으로 대체
+            if (expectedHash == null) // 해시를 못 받으면 설치하지 않는다
             {
-                _log.Warn("SHA2-256SUMS를 가져오지 못해 실행 검증으로 대체합니다.");
+                checkResult.Success = false;
+                checkResult.ErrorMessage = "SHA2-256SUMS를 가져오지 못해 무결성을 확인할 수 없습니다.";
+                _log.Error("SHA2-256SUMS를 가져오지 못해 설치하지 않습니다.");
+                return checkResult;
             }
 
             progress?.Report("설치 중...");
@@ -173,6 +176,10 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
                 if (File.Exists(backup))
                 {
                     File.Copy(backup, managed, overwrite: true);
+                }
+                else
+                {
+                    File.Delete(managed); // 첫 설치라 되돌릴 것이 없으면 실행되지 않는 파일을 남기지 않는다
                 }
                 checkResult.Success = false;
                 checkResult.ErrorMessage = "새 버전 실행 검증에 실패했습니다.";
