@@ -480,7 +480,8 @@ public sealed class DownloadService : IDownloadService
             {
                 // A pause and a cancel both cancel the same token. Only the _pauseRequested entry
                 // tells them apart, and only a cancel is written to history.
-                var paused = _pauseRequested.Remove(task.Id);
+                bool paused;
+                lock (_schedGate) paused = _pauseRequested.Remove(task.Id);
                 OnUi(() => task.Status = paused ? DownloadStatus.Paused : DownloadStatus.Cancelled);
                 if (!paused)
                 {
@@ -549,8 +550,8 @@ public sealed class DownloadService : IDownloadService
                 _active.Remove(task.Id);
                 _slotReleased.Remove(task.Id);
                 _progressSlots.Remove(task.Id);
+                _pauseRequested.Remove(task.Id);
             }
-            _pauseRequested.Remove(task.Id);
             OnUi(() => task.IsActive = false);
             Schedule();
             TasksChanged?.Invoke(this, EventArgs.Empty);
@@ -739,12 +740,11 @@ public sealed class DownloadService : IDownloadService
     public void Pause(DownloadTask task)
     {
         if (!task.CanPause) return;
-        if (_active.TryGetValue(task.Id, out var cts))
-        {
-            // Only a running task is marked, so a pause made in the queue leaves no mark for a later cancel.
-            _pauseRequested.Add(task.Id);
+        CancellationTokenSource? cts;
+        // Only a running task is marked, so a pause made in the queue leaves no mark for a later cancel.
+        lock (_schedGate) { if (_active.TryGetValue(task.Id, out cts)) _pauseRequested.Add(task.Id); }
+        if (cts != null)
             cts.Cancel();
-        }
         else
             // 아직 실행되지 않은 큐에서 일시 정지한 항목도 재개할 수 있게 한다(§14.7 실행 전 일시정지)
             OnUi(() =>
@@ -770,7 +770,9 @@ public sealed class DownloadService : IDownloadService
     public void Cancel(DownloadTask task)
     {
         if (!task.CanCancel) return;
-        if (_active.TryGetValue(task.Id, out var cts))
+        CancellationTokenSource? cts;
+        lock (_schedGate) _active.TryGetValue(task.Id, out cts);
+        if (cts != null)
             cts.Cancel();
         else
             OnUi(() =>
@@ -856,10 +858,11 @@ public sealed class DownloadService : IDownloadService
         for (var i = lines.Length - 1; i >= 0; i--)
         {
             var l = lines[i].Trim();
-            if (l.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase) || i == lines.Length - 1)
+            if (l.StartsWith("ERROR", StringComparison.OrdinalIgnoreCase))
                 return l;
         }
-        return string.Empty;
+        // With no ERROR line, the last line is shown.
+        return lines.Length > 0 ? lines[^1].Trim() : string.Empty;
     }
 
     private void OnUi(Action action)

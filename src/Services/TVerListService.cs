@@ -56,9 +56,8 @@ public sealed partial class TVerListService : IEpisodeListService
         try
         {
             await EnsureSessionAsync(ct);
-            // Group 1 is either "series" or "episodes"; the regex is case-insensitive but this
-            // comparison is not, so "SERIES" in a URL takes the episode branch.
-            return m.Groups[1].Value == "series"
+            // Group 1 is either "series" or "episodes", in any letter case, as the regex matches.
+            return m.Groups[1].Value.Equals("series", StringComparison.OrdinalIgnoreCase)
                 ? await FetchSeriesAsync(m.Groups[2].Value, ct)
                 : await FetchEpisodeAsync(m.Groups[2].Value, ct);
         }

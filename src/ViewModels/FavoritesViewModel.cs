@@ -104,8 +104,12 @@ public partial class FavoritesViewModel : ViewModelBase
         _ = RebuildAsync();
     }
 
+    private int _rebuildGeneration;
+
     private async Task RebuildAsync()
     {
+        // Only the newest rebuild applies its cards and clears IsBusy; an older one that ends later is dropped.
+        var gen = ++_rebuildGeneration;
         IsBusy = true;
         try
         {
@@ -113,10 +117,11 @@ public partial class FavoritesViewModel : ViewModelBase
             // live favourites while they change.
             var favs = _favorites.Items.ToList();
             var cards = await Task.Run(() => favs.Select(BuildCard).ToList());
+            if (gen != _rebuildGeneration) return;
             // Cards and IsBusy are applied on the UI thread because bound properties are replaced.
             AppInvoke(() => { ApplyCards(cards); IsBusy = false; });
         }
-        catch { IsBusy = false; }
+        catch { if (gen == _rebuildGeneration) IsBusy = false; }
     }
 
     /// <summary>즐겨찾기 하나를 카드 ViewModel로. (다운로드 색 표시 — 로컬 파일 조회는 백그라운드에서 불린다.)</summary>

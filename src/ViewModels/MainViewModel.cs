@@ -208,6 +208,8 @@ public partial class MainViewModel : ViewModelBase, IRecipient<NavigateMessage>
                     stamp = _lastNetChangeAt;
                     continue;   // 기다리는 동안 또 바뀌었으면 그 시점부터 다시 기다린다
                 }
+                // A check started before the change would answer for the old network: wait it out first.
+                while (Volatile.Read(ref _ipCheckRunning) == 1) await Task.Delay(100);
                 await CheckIpAsync();
                 if (_lastNetChangeAt != stamp)
                 {

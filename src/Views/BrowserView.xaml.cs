@@ -155,10 +155,9 @@ public partial class BrowserView : UserControl, IBrowserHost
             // 빠른 클립보드 복사 (비포커스 클릭 시)
             if (tb.Text.Trim().Length > 0)
             {
-                // Clipboard access can throw when another process holds it; the copy is just
-                // skipped.
-                try { Clipboard.SetText(tb.Text.Trim()); } catch { }
-                Vm?.NotifyAddressCopied();
+                // Clipboard access can throw when another process holds it; the copy and its notice
+                // are just skipped.
+                try { Clipboard.SetText(tb.Text.Trim()); Vm?.NotifyAddressCopied(); } catch { }
             }
         }
     }
