@@ -142,20 +142,20 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
 
             // SHA-256 해시 검증
             var expectedHash = await FetchExpectedSha256Async(checkResult.Sha256, ct).ConfigureAwait(false);
-            progress?.Report("무결성 검증 중...");
-            var actualHash = await HashHelper.ComputeSha256Async(tmpFile, ct).ConfigureAwait(false);
-            if (expectedHash != null && !actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
-            {
-                checkResult.Success = false;
-                checkResult.ErrorMessage = "다운로드한 파일의 SHA-256 해시가 일치하지 않습니다.";
-                _log.Error($"해시 불일치: 기대={expectedHash} 실제={actualHash}");
-                return checkResult;
-            }
             if (expectedHash == null) // 해시를 못 받으면 설치하지 않는다
             {
                 checkResult.Success = false;
                 checkResult.ErrorMessage = "SHA2-256SUMS를 가져오지 못해 무결성을 확인할 수 없습니다.";
                 _log.Error("SHA2-256SUMS를 가져오지 못해 설치하지 않습니다.");
+                return checkResult;
+            }
+            progress?.Report("무결성 검증 중...");
+            var actualHash = await HashHelper.ComputeSha256Async(tmpFile, ct).ConfigureAwait(false);
+            if (!actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
+            {
+                checkResult.Success = false;
+                checkResult.ErrorMessage = "다운로드한 파일의 SHA-256 해시가 일치하지 않습니다.";
+                _log.Error($"해시 불일치: 기대={expectedHash} 실제={actualHash}");
                 return checkResult;
             }
 
