@@ -1,6 +1,6 @@
 // Test-only stand-ins for the few WPF types that DownloadService and WeekdayViewModel name, so that
 // they compile on net10.0. No WPF Application runs in tests: Application.Current is null, so they
-// apply their UI work inline.
+// apply the work meant for the WPF dispatcher inline.
 namespace System.Windows
 {
     public class Application
