@@ -32,7 +32,7 @@ public sealed class DownloadService : IDownloadService
     private readonly List<DownloadTask> _pending = new();
     private readonly Dictionary<string, CancellationTokenSource> _active = new();
     private readonly HashSet<string> _pauseRequested = new();
-    private readonly HashSet<string> _slotReleased = new(); // §14.7: 이 ID의 현재 실행이 동시 실행 슬롯을 해제했는지
+    private readonly HashSet<string> _slotReleased = new(); // 이 ID의 현재 실행이 동시 실행 슬롯을 해제했는지
     private readonly object _schedGate = new();
 
     /// <summary>진행 이벤트 폭주 방지를 위한 작업별 UI 플러시 주기.</summary>
@@ -67,13 +67,13 @@ public sealed class DownloadService : IDownloadService
         // or OnUi runs actions inline on the caller's thread.
         _uiContext = SynchronizationContext.Current;
         _uiDispatcher = System.Windows.Application.Current?.Dispatcher;
-        // 동시 다운로드 수·재시도 횟수 설정이 저장되면 대기열을 즉시 재평가한다 (§2.1 ⑥, §14.7).
+        // 동시 다운로드 수·재시도 횟수 설정이 저장되면 대기열을 즉시 재평가한다.
         _settings.SettingsSaved += (_, _) => Schedule();
         RestoreInterruptedTasks();
     }
 
     /// <summary>
-    /// 직전 실행에서 중단된(다운로드 중·대기 중이던) 작업을 디스크에서 복원한다 (§11).
+    /// 직전 실행에서 중단된(다운로드 중·대기 중이던) 작업을 디스크에서 복원한다.
     /// 다운로드 중이던 작업은 일시 정지 상태로 넣어 사용자가 재개(yt-dlp -c로 이어받기)하도록 한다.
     /// </summary>
     private void RestoreInterruptedTasks()
@@ -242,7 +242,7 @@ public sealed class DownloadService : IDownloadService
         };
         WireCommands(task);
 
-        // TVer ライブ(/live/...)は終わりのないストリーミングで yt-dlp が完走しない(§10: ストリーミングURL禁止) →
+        // TVer ライブ(/live/...)は終わりのないストリーミングで yt-dlp が完走しない →
         // 대기열에 넣어도 계속 진행 중인 것처럼 보이므로 안내해 두고 처리하지 않는다.
         var isLive = uri.Host.Equals("tver.jp", StringComparison.OrdinalIgnoreCase)
             && uri.AbsolutePath.StartsWith("/live/", StringComparison.OrdinalIgnoreCase);
@@ -438,7 +438,7 @@ public sealed class DownloadService : IDownloadService
                     }
                 }
                 OnProgress(task, p);
-                // FFmpeg 결합·후처리가 시작되면 네트워크 다운로드는 끝났으므로 동시 실행 슬롯을 비운다(§14.7).
+                // FFmpeg 결합·후처리가 시작되면 네트워크 다운로드는 끝났으므로 동시 실행 슬롯을 비운다.
                 if (p.IsMerging || p.IsPostProcessing)
                     ReleaseSlotForMerge(task);
             }
@@ -495,7 +495,7 @@ public sealed class DownloadService : IDownloadService
             {
                 // 스테이징 저장 시 yt-dlp는 스테이징 폴더를 목적지로 보고하므로,
                 // 완료 후처리(이동 + 접두사 변경) 전에 결과 파일의 실제 스테이징 경로가 필요하다 —
-                // 접두사를 바꾸면 스테이징 쪽의 원래 이름으로는 찾을 수 없게 된다(§24.5).
+                // 접두사를 바꾸면 스테이징 쪽의 원래 이름으로는 찾을 수 없게 된다.
                 var completedPath = lastDest ?? task.FilePath;
                 _log.Debug("완료 후처리 대상: " + (completedPath ?? "(없음)"));
                 // Only files under the staging directory are moved. If the move fails,
@@ -575,7 +575,7 @@ public sealed class DownloadService : IDownloadService
 
     /// <summary>
     /// yt-dlp는 진행 이벤트를 초당 수십 번 올려보내므로, UI에는 필드별 최신 값만 합쳐 두었다가
-    /// 작업별로 주기(150ms)가 지났을 때 한 번만 올린다(§14.7 이벤트 폭주 방지).
+    /// 작업별로 주기(150ms)가 지났을 때 한 번만 올린다(이벤트 폭주 방지).
     /// </summary>
     private void OnProgress(DownloadTask task, YtDlpProgress p)
     {
@@ -666,7 +666,7 @@ public sealed class DownloadService : IDownloadService
             task.ThumbnailUrl = p.ThumbnailUrl;
         if (p.SeriesTitle is { Length: > 0 })
             task.SeriesTitle = p.SeriesTitle;
-        // yyyy.MM.dd 형식으로 온 방송일은 일본어 날짜 표기로 바꾼다(§24)
+        // yyyy.MM.dd 형식으로 온 방송일은 일본어 날짜 표기로 바꾼다
         if (p.EpisodeDateText != null
             && DateTime.TryParseExact(p.EpisodeDateText, "yyyy.MM.dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var epDate))
             task.EpisodeDateText = FileNameHelper.FormatJpDate(epDate);
@@ -746,7 +746,7 @@ public sealed class DownloadService : IDownloadService
         if (cts != null)
             cts.Cancel();
         else
-            // 아직 실행되지 않은 큐에서 일시 정지한 항목도 재개할 수 있게 한다(§14.7 실행 전 일시정지)
+            // 아직 실행되지 않은 큐에서 일시 정지한 항목도 재개할 수 있게 한다(실행 전 일시정지)
             OnUi(() =>
             {
                 lock (_schedGate) { _pending.Remove(task); }
@@ -841,7 +841,7 @@ public sealed class DownloadService : IDownloadService
         catch (Exception ex) { _log.Error("폴더 열기에 실패했습니다.", ex); }
     }
 
-    /// <summary>쿠키 저장소를 읽지 못했을 때만 참(쿠키 없이 재시도하기 위해 사용, §10).</summary>
+    /// <summary>쿠키 저장소를 읽지 못했을 때만 참(쿠키 없이 재시도하기 위해 사용).</summary>
     private static bool IsCookieDbError(string stderr) =>
         stderr.Contains("decrypt", StringComparison.OrdinalIgnoreCase)
         || (stderr.Contains("cookie", StringComparison.OrdinalIgnoreCase)
