@@ -67,13 +67,13 @@ public partial class App : Application
         var localization = new LocalizationService(Log);
         Strings.Instance.SetProvider(localization);
         localization.SetLanguage(Settings.Settings.Language);
-        Settings.Settings.PropertyChanged += (_, i) =>
+        Settings.Settings.PropertyChanged += (_, args) =>
         {
-            if (i.PropertyName == nameof(AppSettings.RunAtStartup))
+            if (args.PropertyName == nameof(AppSettings.RunAtStartup))
                 AutoStart.Apply(Settings.Settings.RunAtStartup, Log);
-            if (i.PropertyName == nameof(AppSettings.Theme))
+            if (args.PropertyName == nameof(AppSettings.Theme))
                 ThemeService.Apply(Settings.Settings.Theme);
-            if (i.PropertyName == nameof(AppSettings.Language))
+            if (args.PropertyName == nameof(AppSettings.Language))
                 localization.SetLanguage(Settings.Settings.Language);
         };
         if (Settings.Settings.RunAtStartup) AutoStart.Apply(true, Log); // 경로 변경 대비 재등록

@@ -11,5 +11,5 @@ public class UpdateCheckResult
     public string ReleaseNotes { get; set; } = string.Empty;
     public string DownloadUrl { get; set; } = string.Empty;
     /// <summary>SHA-256 합계 파일의 주소. 없으면 null.</summary>
-    public string? Sha256 { get; set; }
+    public string? Sha256SumsUrl { get; set; }
 }

@@ -67,23 +67,23 @@ public sealed class CachedEpisodeListService : IEpisodeListService
         }
 
         // ②ディスク
-        var dateFile = CacheFileFor(url);
+        var cacheFile = CacheFileFor(url);
         // cached holds any usable disk copy, fresh or stale, and fresh records whether it is
         // younger than MaxAge.
         EpisodeListResult? cached = null;
         bool fresh = false;
-        if (File.Exists(dateFile))
+        if (File.Exists(cacheFile))
         {
             try
             {
                 cached = JsonSerializer.Deserialize<EpisodeListResult>(
-                    await File.ReadAllTextAsync(dateFile, ct), JsonOpts);
+                    await File.ReadAllTextAsync(cacheFile, ct), JsonOpts);
                 // 成功かつ 1 件以上あるものだけ使う。
                 if (cached is { Success: true, Items.Count: > 0 })
                 {
                     // The local DateTime from the file system converts implicitly to
                     // DateTimeOffset.
-                    cached.FetchedAt ??= File.GetLastWriteTime(dateFile); // 取得時刻が無ければ書き込み時刻で補う
+                    cached.FetchedAt ??= File.GetLastWriteTime(cacheFile); // 取得時刻が無ければ書き込み時刻で補う
                     fresh = cached.FetchedAt is { } f && DateTimeOffset.Now - f < MaxAge;
                 }
                 else
@@ -95,7 +95,7 @@ public sealed class CachedEpisodeListService : IEpisodeListService
             }
             catch (Exception ex)
             {
-                _log?.Error($"목록 캐시 읽기 실패: {dateFile}", ex);
+                _log?.Error($"목록 캐시 읽기 실패: {cacheFile}", ex);
                 cached = null;
             }
         }
@@ -151,11 +151,11 @@ public sealed class CachedEpisodeListService : IEpisodeListService
         try
         {
             Directory.CreateDirectory(_cacheDir);
-            await File.WriteAllTextAsync(dateFile, JsonSerializer.Serialize(result, JsonOpts), ct);
+            await File.WriteAllTextAsync(cacheFile, JsonSerializer.Serialize(result, JsonOpts), ct);
         }
         catch (Exception ex)
         {
-            _log?.Error($"목록 캐시 저장 실패: {dateFile}", ex);
+            _log?.Error($"목록 캐시 저장 실패: {cacheFile}", ex);
         }
         return result;
     }

@@ -144,7 +144,7 @@ public sealed class YtDlpService : IYtDlpService
         var exe = ResolveExecutablePath() ?? throw new FileNotFoundException("yt-dlp 실행 파일을 찾을 수 없습니다.");
         var args = BuildDownloadArguments(task.Url, outputFolder, fileNameTemplate, quality, container, ffmpegPath, cookieArg, saveThumbnail, saveSubtitles);
 
-        _log.Info("yt-dlp 시작: " + exe + " " + RedactArgs(args));
+        _log.Info("yt-dlp 시작: " + exe + " " + FormatArgsForLog(args));
 
         // 실패 시 원인 분석을 위해 마지막 stderr 라인을 보관합니다.
         var stderrTail = new Queue<string>();
@@ -283,6 +283,6 @@ public sealed class YtDlpService : IYtDlpService
     /// Arguments with spaces or % are quoted for the log line only; the list passed to the process
     /// is unchanged.
     /// </summary>
-    private static string RedactArgs(IEnumerable<string> args) =>
+    private static string FormatArgsForLog(IEnumerable<string> args) =>
         string.Join(' ', args.Select(a => a.Contains(' ') || a.Contains('%') ? "\"" + a + "\"" : a));
 }

@@ -79,7 +79,7 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
             // SHA256 파일
             var sha256Asset = release.Assets.FirstOrDefault(a =>
                 a.Name.Equals("SHA2-256SUMS", StringComparison.OrdinalIgnoreCase));
-            result.Sha256 = sha256Asset?.Url;
+            result.Sha256SumsUrl = sha256Asset?.Url;
 
             // 설치돼 있지 않으면 항상 새 버전 대상
             result.UpdateAvailable = !managedExists
@@ -141,7 +141,7 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
             await FFmpegService.DownloadFileAsync(checkResult.DownloadUrl!, tmpFile, progress, ct).ConfigureAwait(false);
 
             // SHA-256 해시 검증
-            var expectedHash = await FetchExpectedSha256Async(checkResult.Sha256, ct).ConfigureAwait(false);
+            var expectedHash = await FetchExpectedSha256Async(checkResult.Sha256SumsUrl, ct).ConfigureAwait(false);
             if (expectedHash == null) // 해시를 못 받으면 설치하지 않는다
             {
                 checkResult.Success = false;

@@ -141,18 +141,18 @@ public partial class SettingsViewModel : ViewModelBase, IRecipient<ToolStatusCha
     /// </summary>
     private async Task RefreshVersionsAsync()
     {
-        var ytTask = _ytDlp.GetVersionAsync();
-        var fvTask = _ffmpeg.GetVersionAsync();
-        var ytVersion = await ytTask;
-        var fv = await fvTask;
+        var ytDlpTask = _ytDlp.GetVersionAsync();
+        var ffmpegTask = _ffmpeg.GetVersionAsync();
+        var ytDlpVersion = await ytDlpTask;
+        var ffmpegVersion = await ffmpegTask;
         // If either await throws, this stays false and the next OnNavigatedTo tries again.
         _versionsLoaded = true;
         // The continuation after await may not run on the UI thread, so the bound properties are
         // set through the dispatcher.
         AppInvoke(() =>
         {
-            YtDlpVersion = ytVersion ?? Strings.Get("설치되지 않음");
-            FfmpegVersion = fv ?? Strings.Get("설치되지 않음");
+            YtDlpVersion = ytDlpVersion ?? Strings.Get("설치되지 않음");
+            FfmpegVersion = ffmpegVersion ?? Strings.Get("설치되지 않음");
             YtDlpPath = _ytDlp.ResolveExecutablePath() ?? "";
             FfmpegPath = _ffmpeg.ResolveExecutablePath() ?? "";
         });
