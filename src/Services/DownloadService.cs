@@ -235,7 +235,7 @@ public sealed class DownloadService : IDownloadService
         var task = new DownloadTask
         {
             Url = uri.ToString(),
-            Title = string.IsNullOrWhiteSpace(title) ? uri.ToString() : title!.Trim(),
+            Title = string.IsNullOrWhiteSpace(title) ? uri.ToString() : title.Trim(),
             ThumbnailUrl = thumbnailUrl,
             EpisodeDateText = episodeDateText != null && episodeDateText.Any(char.IsDigit) ? episodeDateText : null,
             SeriesTitle = string.IsNullOrWhiteSpace(seriesTitle) ? null : seriesTitle
@@ -661,7 +661,7 @@ public sealed class DownloadService : IDownloadService
         // A flush that lands after the run has ended or been paused leaves the task as it stands.
         if (task.Status is DownloadStatus.Completed or DownloadStatus.Failed or DownloadStatus.Cancelled
             or DownloadStatus.Paused) return;
-        if (p.Title is { Length: > 0 }) task.Title = p.Title!;
+        if (p.Title is { Length: > 0 }) task.Title = p.Title;
         if (p.ThumbnailUrl is { Length: > 0 } && string.IsNullOrEmpty(task.ThumbnailUrl))
             task.ThumbnailUrl = p.ThumbnailUrl;
         if (p.SeriesTitle is { Length: > 0 })

@@ -152,7 +152,7 @@ public sealed class DownloadedFileIndex : IDownloadedFileIndex
         if (titleKey.Length == 0) return null;
 
         // A blank series means no series filter in the steps below.
-        var seriesKey = string.IsNullOrWhiteSpace(seriesTitle) ? null : Normalize(seriesTitle!);
+        var seriesKey = string.IsNullOrWhiteSpace(seriesTitle) ? null : Normalize(seriesTitle);
 
         List<FileEntry> files;
         List<FileEntry>? exact;

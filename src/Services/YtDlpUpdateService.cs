@@ -138,7 +138,7 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
         try
         {
             progress?.Report($"yt-dlp {checkResult.LatestVersion} 다운로드 중...");
-            await FFmpegService.DownloadFileAsync(checkResult.DownloadUrl!, tmpFile, progress, ct).ConfigureAwait(false);
+            await FFmpegService.DownloadFileAsync(checkResult.DownloadUrl, tmpFile, progress, ct).ConfigureAwait(false);
 
             // SHA-256 해시 검증
             var expectedHash = await FetchExpectedSha256Async(checkResult.Sha256SumsUrl, ct).ConfigureAwait(false);

@@ -47,7 +47,7 @@ public partial class SettingsViewModel : ViewModelBase, IRecipient<ToolStatusCha
     /// Pairs the stored key with a translation key. Value is looked up on every read, so
     /// RefreshLabel only has to raise a change for bound controls to show the new language.
     /// </summary>
-    public sealed class SettingOption : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
+    public sealed class SettingOption : ObservableObject
     {
         public string Key { get; }
         private readonly string _labelKey;

@@ -69,8 +69,8 @@ public partial class BrowserView : UserControl, IBrowserHost
             // Start page priority: a navigation requested before the browser was ready, then the
             // last known URL, then home.
             string start = !string.IsNullOrEmpty(Vm.PendingNavigationUrl)
-                ? Vm.PendingNavigationUrl!
-                : (!string.IsNullOrEmpty(Vm.CurrentUrl) ? Vm.CurrentUrl! : Vm.HomeUrl);
+                ? Vm.PendingNavigationUrl
+                : (!string.IsNullOrEmpty(Vm.CurrentUrl) ? Vm.CurrentUrl : Vm.HomeUrl);
             // Cleared so the pending URL is used only once.
             Vm.PendingNavigationUrl = null;
             WebView.Source = new Uri(start);
