@@ -2,6 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using System;
 using System.Collections.ObjectModel;
 using System.IO;
+using TverDownloader.Helpers;
 using TverDownloader.Services;
 using System.Linq;
 
@@ -68,7 +69,7 @@ public partial class AppSettings : ObservableObject
     // 썸네일 호버 미리보기 사용 여부
     [ObservableProperty] private bool _thumbnailHoverPreview = true;
 
-    // 임시폴더 저장 위치 모드: auto / appdata / custom / downloadfolder
+    // 임시폴더 저장 위치 모드: auto / local / exe
     [ObservableProperty] private string _tempFolderMode = "auto";
 
     // Windows 시작 시 자동 실행 여부
@@ -77,7 +78,7 @@ public partial class AppSettings : ObservableObject
     // 테마: light / dark
     [ObservableProperty] private string _theme = "dark";
 
-    // 인터페이스 언어: ko / ja
+    // 인터페이스 언어: ko / en
     [ObservableProperty] private string _language = "ko";
 
     // 내장 브라우저 사용자 데이터 폴더 (다운로드 폴더가 아닌 AppData에 저장)
@@ -96,11 +97,11 @@ public partial class AppSettings : ObservableObject
 
     // 요일별 스케줄 URL (일요일=0 ... 토요일=6, DayNames와 같은 순서)
     [ObservableProperty]
-    private ObservableCollection<string> _weekdayUrls = new(Enumerable.Repeat("https://tver.jp/", 7));
+    private ObservableCollection<string> _weekdayUrls = new(Enumerable.Repeat("https://tver.jp/", DayNames.All.Length));
 
     // 드라마 요일별 스케줄 URL
     [ObservableProperty]
-    private ObservableCollection<string> _weekdayDramaUrls = new(Enumerable.Repeat("https://tver.jp/", 7));
+    private ObservableCollection<string> _weekdayDramaUrls = new(Enumerable.Repeat("https://tver.jp/", DayNames.All.Length));
 
     /// <summary>ffmpeg 릴리스 zip 다운로드 URL. 기본값은 gyan.dev 최신. 필요시 사용자가 교체 가능.</summary>
     [ObservableProperty] private string _fFmpegDownloadUrl = "https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip";
