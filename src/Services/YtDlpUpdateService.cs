@@ -246,7 +246,7 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
         }
         catch (Exception)
         {
-            // SHA256 가져오기 실패 시 건너뜀
+            // 가져오지 못하면 null: 호출부는 설치하지 않는다
         }
         return null;
     }
