@@ -137,18 +137,18 @@ public sealed class YtDlpUpdateService : IYtDlpUpdateService
 
         try
         {
-            progress?.Report($"yt-dlp {checkResult.LatestVersion} 다운로드 중...");
-            await FFmpegService.DownloadFileAsync(checkResult.DownloadUrl, tmpFile, progress, ct).ConfigureAwait(false);
-
             // SHA-256 해시 검증
             var expectedHash = await FetchExpectedSha256Async(checkResult.Sha256SumsUrl, ct).ConfigureAwait(false);
-            if (expectedHash == null) // 해시를 못 받으면 설치하지 않는다
+            if (expectedHash == null) // 해시를 못 받으면 내려받지도 설치하지도 않는다
             {
                 checkResult.Success = false;
                 checkResult.ErrorMessage = "SHA2-256SUMS를 가져오지 못해 무결성을 확인할 수 없습니다.";
                 _log.Error("SHA2-256SUMS를 가져오지 못해 설치하지 않습니다.");
                 return checkResult;
             }
+
+            progress?.Report($"yt-dlp {checkResult.LatestVersion} 다운로드 중...");
+            await FFmpegService.DownloadFileAsync(checkResult.DownloadUrl, tmpFile, progress, ct).ConfigureAwait(false);
             progress?.Report("무결성 검증 중...");
             var actualHash = await HashHelper.ComputeSha256Async(tmpFile, ct).ConfigureAwait(false);
             if (!actualHash.Equals(expectedHash, StringComparison.OrdinalIgnoreCase))
